@@ -1,0 +1,226 @@
+using NLog;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Text;
+using RabbitMQ.Client;
+using System.IO;
+using Newtonsoft.Json;
+using Timer = System.Timers.Timer;
+using System.Timers;
+using RabbitMQ.Client.Exceptions;
+
+
+namespace MelsaVik
+{
+    public class MessageManager : IDisposable
+    {
+        private IConnection _Connection;
+        private IModel _Channel;
+        private bool _IsInTransaction;
+        private Timer _reconnectTimer;
+        private Timer _monitorTimer;
+        private readonly ushort _prefechCount;
+        private bool _isDisposed;
+        private readonly Guid _instanceId = Guid.NewGuid();
+        private readonly string _connectionString;
+        public event EventHandler Disconnected;
+        private List<Tuple<string, IEventBasicConsumerCloneable>> _subscribes = new List<Tuple<string, IEventBasicConsumerCloneable>>();
+        private readonly Logger _logger = LogManager.GetCurrentClassLogger();
+
+        public MessageManager(ushort prefechCount = 1, string connectionString = null)
+        {
+            _connectionString = connectionString;
+            try
+            {
+                _prefechCount = prefechCount;
+                Connect();
+            }
+            catch (BrokerUnreachableException)
+            {
+                _logger.Debug("BrokerUnreachableException was thrown");
+                if (_reconnectTimer != null) _reconnectTimer.Stop();
+                throw new QueueConnectionErrorException();
+            }
+        }
+
+        private void Connect()
+        {
+            _logger.Debug("Start connect... {0}", _instanceId);
+            // An explicit connection string takes precedence over the "MQ" entry in the
+            // configuration file.
+            var factory = new ConnectionFactory { Uri = _connectionString ?? ConfigurationManager.ConnectionStrings["MQ"].ConnectionString, RequestedHeartbeat = 60 };
+            _Connection = factory.CreateConnection();
+            _Connection.ConnectionShutdown += (connection, reason) =>
+            {
+                _logger.Warn("ConnectionShutdown. Reply code: {0}. {1}", reason.ReplyCode, _instanceId);
+                if (_isDisposed)
+                    return;
+
+                // A normal close (reply code 200) reconnects, and so does any close when nobody
+                // handles Disconnected. Otherwise only the event is raised.
+                if (reason.ReplyCode != 200 && Disconnected != null)
+                    Disconnected(this, null);
+                else
+                    StartReconnect();
+            };
+
+            _Channel = _Connection.CreateModel();
+            // Limits unacknowledged deliveries per consumer to the prefetch count, because global
+            // is false.
+            _Channel.BasicQos(0, _prefechCount, false);
+
+            _logger.Debug("Connected");
+        }
+
+        private void StartReconnect()
+        {
+            if (_isDisposed)
+                return;
+
+            // Only one timer at a time. Repeated shutdown events while a reconnect is pending add
+            // no second timer.
+            if (_reconnectTimer == null)
+            {
+                _reconnectTimer = new Timer(5000);
+                _reconnectTimer.Elapsed += ReconnectAttempt;
+
+                _reconnectTimer.Start();
+            }
+        }
+
+        private void ReconnectAttempt(Object sender, ElapsedEventArgs args)
+        {
+            if (_isDisposed)
+                return;
+
+            _logger.Warn("ReconnectAttempt {0}", _instanceId);
+            if (_Connection != null)
+            {
+                try
+                {
+                    _Connection.Close();
+                }
+                catch (AlreadyClosedException) { }
+                catch (IOException) { }
+                // Cleared before Connect so a failed attempt does not leave the closed connection
+                // in place.
+                _Connection = null;
+            }
+            // Stopped so no further 5-second tick starts another attempt while this one connects.
+            _reconnectTimer.Stop();
+
+            try
+            {
+                Connect();
+                // Every consumer recorded by SubscribeQueue is cloned onto the new channel and
+                // consumed again.
+                foreach (var sub in _subscribes)
+                    _Channel.BasicConsume(sub.Item1, false, sub.Item2.Clone(_Channel));
+
+                // Nulled so that a later shutdown can create a fresh timer through StartReconnect.
+                _reconnectTimer.Dispose();
+                _reconnectTimer = null;
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn("Reconnect error: {0} {1}", ex, ex.InnerException);
+                // On failure the timer restarts, so attempts repeat every 5 seconds until one
+                // succeeds or the instance is disposed.
+                if (_reconnectTimer != null) _reconnectTimer.Start();
+            }
+        }
+
+        public void SendMessage(string exchange, string routeKey, object data)
+        {
+            var msg = JsonConvert.SerializeObject(data);
+            var body = Encoding.UTF8.GetBytes(msg);
+
+            var properties = _Channel.CreateBasicProperties();
+            // 2 marks the message persistent, so a durable queue keeps it across broker restarts.
+            properties.DeliveryMode = 2;
+            properties.ContentType = "text/json";
+            _Channel.BasicPublish(exchange, routeKey, properties, body);
+        }
+
+        public void SendMessage(string exchange, object data)
+        {
+            var dat = data as IHaveRouteKey;
+            // Data without IHaveRouteKey is published with an empty routing key.
+            var routeKey = "";
+            if (dat != null)
+                routeKey = dat.RouteKey;
+            SendMessage(exchange, routeKey, data);
+        }
+
+        public void SubscribeQueue<T>(string queueName, Func<T, bool> callback)
+        {
+            var basicConsumer = new EventBasicConsumer<T>(_Channel, callback);
+            // autoAck is false, so deliveries stay unacknowledged until they are acknowledged on
+            // the channel.
+            _Channel.BasicConsume(queueName, false, basicConsumer);
+            _subscribes.Add(Tuple.Create<string, IEventBasicConsumerCloneable>(queueName, basicConsumer));
+        }
+
+        /// <summary>
+        /// Просто создает очередь и привязывает его к exchange. 
+        /// </summary>
+        /// <param name="queueName"></param>
+        /// <param name="exchangeName"></param>
+        /// <param name="routeKey"></param>
+        public void CrateAndBindQueue(string queueName, string exchangeName, string routeKey)
+        {
+            try
+            {
+                _Channel.QueueDeclare(queue: queueName,
+                                    durable: true,
+                                    exclusive: false,
+                                    autoDelete: false,
+                                    arguments: new Dictionary<string,object> { { "x-queue-type", "quorum" }});
+            }catch (OperationInterruptedException e)
+            {
+                // The broker answers PRECONDITION_FAILED when the queue already exists with
+                // different arguments.
+                if (e.Message.Contains("PRECONDITION_FAILED"))
+                    throw new IncompatibleQueueException();
+                throw;
+            }
+
+            _Channel.QueueBind(queueName, exchangeName, routeKey);
+        }
+
+        public void BeginTransaction()
+        {
+            _IsInTransaction = true;
+            _Channel.TxSelect();
+        }
+
+        public void Commit()
+        {
+            _Channel.TxCommit();
+        }
+
+        public void Rollback()
+        {
+            _Channel.TxRollback();
+        }
+
+        public void Dispose()
+        {
+            // Set before closing so the ConnectionShutdown handler fired by Close returns early
+            // and does not start a reconnect.
+            _isDisposed = true;
+            if (_reconnectTimer != null)
+                _reconnectTimer.Stop();
+            if (_IsInTransaction)
+                Rollback();
+            try
+            {
+                _Channel.Close();
+                _Connection.Close();
+            }
+            catch (AlreadyClosedException) { }
+            catch (IOException) { }
+        }
+    }
+}
