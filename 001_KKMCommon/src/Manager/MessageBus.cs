@@ -95,6 +95,8 @@ namespace KKMCommon.Manager
 				RequestedHeartbeat = 10,
 				ContinuationTimeout = TimeSpan.FromSeconds(60),
 				AutomaticRecoveryEnabled = false,
+				// The shared connection is never closed, so its threads must not keep the process alive.
+				UseBackgroundThreadsForIO = true,
 			};
 
 			_Connection = connectionFactory.CreateConnection();
@@ -622,4 +624,26 @@ namespace KKMCommon.Manager
     /// </summary>
     public class QueueConnectionErrorException : Exception
     { }
+
+    /// <summary>
+    /// The queue exists on the broker with other arguments (PRECONDITION_FAILED).
+    /// </summary>
+    public class IncompatibleQueueException : Exception
+    { }
+
+    /// <summary>
+    /// A consumer that can be consumed again on a new channel after a reconnect.
+    /// </summary>
+    internal interface IEventBasicConsumerCloneable
+    {
+        IBasicConsumer Clone(IModel channel);
+    }
+
+    /// <summary>
+    /// A message that knows the routing key it is published with.
+    /// </summary>
+    public interface IHaveRouteKey
+    {
+        string RouteKey { get; }
+    }
 }

@@ -11,7 +11,7 @@ using System.Timers;
 using RabbitMQ.Client.Exceptions;
 
 
-namespace MelsaVik
+namespace KKMCommon.Manager
 {
     public class MessageManager : IDisposable
     {
@@ -27,6 +27,26 @@ namespace MelsaVik
         public event EventHandler Disconnected;
         private List<Tuple<string, IEventBasicConsumerCloneable>> _subscribes = new List<Tuple<string, IEventBasicConsumerCloneable>>();
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        private readonly ConnectionManager _ConnectionManager;
+
+        /// <summary>
+        /// Channel on the shared connection of ConnectionManager, which reconnects it. After a
+        /// reconnect a new channel is opened and every subscription is consumed again.
+        /// </summary>
+        public MessageManager(string[] connectionStrings, ushort prefechCount)
+        {
+            _prefechCount = prefechCount;
+            try
+            {
+                _ConnectionManager = ConnectionManager.GetOrConnect(connectionStrings);
+            }
+            catch (BrokerUnreachableException)
+            {
+                throw new QueueConnectionErrorException();
+            }
+            OpenChannel();
+            _ConnectionManager.Reconnected += OnReconnected;
+        }
 
         public MessageManager(ushort prefechCount = 1, string connectionString = null)
         {
@@ -49,7 +69,7 @@ namespace MelsaVik
             _logger.Debug("Start connect... {0}", _instanceId);
             // An explicit connection string takes precedence over the "MQ" entry in the
             // configuration file.
-            var factory = new ConnectionFactory { Uri = _connectionString ?? ConfigurationManager.ConnectionStrings["MQ"].ConnectionString, RequestedHeartbeat = 60 };
+            var factory = new ConnectionFactory { Uri = new Uri(_connectionString ?? ConfigurationManager.ConnectionStrings["MQ"].ConnectionString), RequestedHeartbeat = 60 };
             _Connection = factory.CreateConnection();
             _Connection.ConnectionShutdown += (connection, reason) =>
             {
@@ -65,12 +85,44 @@ namespace MelsaVik
                     StartReconnect();
             };
 
-            _Channel = _Connection.CreateModel();
+            OpenChannel();
+            _logger.Debug("Connected");
+        }
+
+        private IModel CreateChannel()
+        {
+            return _ConnectionManager?.CreateChannel() ?? _Connection.CreateModel();
+        }
+
+        private void OpenChannel()
+        {
+            _Channel = CreateChannel();
             // Limits unacknowledged deliveries per consumer to the prefetch count, because global
             // is false.
             _Channel.BasicQos(0, _prefechCount, false);
+        }
 
-            _logger.Debug("Connected");
+        private void OnReconnected(object sender, EventArgs args)
+        {
+            if (_isDisposed)
+                return;
+            try
+            {
+                OpenChannel();
+                ConsumeAgain();
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn("Resubscribe error: {0} {1}", ex, ex.InnerException);
+            }
+        }
+
+        private void ConsumeAgain()
+        {
+            // Every consumer recorded by SubscribeQueue is cloned onto the new channel and
+            // consumed again.
+            foreach (var sub in _subscribes)
+                _Channel.BasicConsume(sub.Item1, false, sub.Item2.Clone(_Channel));
         }
 
         private void StartReconnect()
@@ -113,10 +165,7 @@ namespace MelsaVik
             try
             {
                 Connect();
-                // Every consumer recorded by SubscribeQueue is cloned onto the new channel and
-                // consumed again.
-                foreach (var sub in _subscribes)
-                    _Channel.BasicConsume(sub.Item1, false, sub.Item2.Clone(_Channel));
+                ConsumeAgain();
 
                 // Nulled so that a later shutdown can create a fresh timer through StartReconnect.
                 _reconnectTimer.Dispose();
@@ -131,14 +180,14 @@ namespace MelsaVik
             }
         }
 
-        public void SendMessage(string exchange, string routeKey, object data)
+        public void SendMessage(string exchange, string routeKey, object data, bool persistent = true)
         {
             var msg = JsonConvert.SerializeObject(data);
             var body = Encoding.UTF8.GetBytes(msg);
 
             var properties = _Channel.CreateBasicProperties();
             // 2 marks the message persistent, so a durable queue keeps it across broker restarts.
-            properties.DeliveryMode = 2;
+            properties.DeliveryMode = (byte)(persistent ? 2 : 1);
             properties.ContentType = "text/json";
             _Channel.BasicPublish(exchange, routeKey, properties, body);
         }
@@ -162,13 +211,39 @@ namespace MelsaVik
             _subscribes.Add(Tuple.Create<string, IEventBasicConsumerCloneable>(queueName, basicConsumer));
         }
 
+        public void SubscribeQueueCallback<T>(string queueName, Action<T, Action<bool>> callback)
+        {
+            var basicConsumer = new EventBasicConsumerCallback<T>(_Channel, callback);
+            _Channel.BasicConsume(queueName, false, basicConsumer);
+            _subscribes.Add(Tuple.Create<string, IEventBasicConsumerCloneable>(queueName, basicConsumer));
+        }
+
+        /// <summary>
+        /// Declares an exclusive queue on this connection. False when another connection holds it
+        /// or the broker refuses it.
+        /// </summary>
+        public bool CheckUniqQueue(string queueName)
+        {
+            try
+            {
+                using (var channel = CreateChannel())
+                    channel.QueueDeclare(queueName, false, true, false, null);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn("CheckUniqQueue {0}: {1}", queueName, ex.Message);
+                return false;
+            }
+        }
+
         /// <summary>
         /// Просто создает очередь и привязывает его к exchange. 
         /// </summary>
         /// <param name="queueName"></param>
         /// <param name="exchangeName"></param>
         /// <param name="routeKey"></param>
-        public void CrateAndBindQueue(string queueName, string exchangeName, string routeKey)
+        public void CreateAndBindQueue(string queueName, string exchangeName, string routeKey)
         {
             try
             {
@@ -210,6 +285,8 @@ namespace MelsaVik
             // Set before closing so the ConnectionShutdown handler fired by Close returns early
             // and does not start a reconnect.
             _isDisposed = true;
+            if (_ConnectionManager != null)
+                _ConnectionManager.Reconnected -= OnReconnected;
             if (_reconnectTimer != null)
                 _reconnectTimer.Stop();
             if (_IsInTransaction)
@@ -217,7 +294,7 @@ namespace MelsaVik
             try
             {
                 _Channel.Close();
-                _Connection.Close();
+                _Connection?.Close();
             }
             catch (AlreadyClosedException) { }
             catch (IOException) { }
