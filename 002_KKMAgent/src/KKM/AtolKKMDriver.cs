@@ -413,10 +413,10 @@ namespace KKMAgent.KKM
             _Atol.setParam(Constants.LIBFPTR_PARAM_TEXT, caption);
             switch(align)
             {
-                case KKmPrintStringAlign.KKmPrintStringAlignCenter:
+                case KKmPrintStringAlign.Center:
                     _Atol.setParam(Constants.LIBFPTR_PARAM_ALIGNMENT, Constants.LIBFPTR_ALIGNMENT_CENTER);
                     break;
-                case KKmPrintStringAlign.KKmPrintStringAlignRight:
+                case KKmPrintStringAlign.Right:
                     _Atol.setParam(Constants.LIBFPTR_PARAM_ALIGNMENT, Constants.LIBFPTR_ALIGNMENT_RIGHT);
                     break;
                 default:

@@ -1,16 +1,16 @@
 using Newtonsoft.Json;
 using KKMCommon.Messages;
 using KKMCommon.Manager;
-using KKMLib.Printer;
+using KKMAgent.Printer;
 using NLog;
 using System;
 using System.Linq;
-using KKMLib.Logic;
+using KKMAgent.Logic;
 using KKMAgent.Logic;
 using System.Configuration;
 using System.Windows.Forms;
-using KKMLib.KKM;
-using KKMLib;
+using KKMAgent.KKM;
+using KKMAgent;
 using Newtonsoft.Json.Linq;
 
 namespace KKMAgent.Logic {
@@ -307,7 +307,7 @@ namespace KKMAgent.Logic {
                         _DeviceManager.ProcessKKmOrder(order);
                     }
                 }
-                catch (ReturnInvaludSumException)
+                catch (KKMAgent.KKM.ReturnInvaludSumException)
                 {
                     _Logger.Error("Agent error ReturnInvaludSumException");
                 }

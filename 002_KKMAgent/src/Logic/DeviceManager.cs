@@ -1,7 +1,7 @@
 using KKMCommon.Messages;
-using KKMLib.KKM;
-using KKMLib.Logic;
-using KKMLib.Printer;
+using KKMAgent.KKM;
+using KKMAgent.Logic;
+using KKMAgent.Printer;
 using NLog;
 using System;
 using System.Linq;
@@ -14,7 +14,7 @@ namespace KKMAgent.Logic
         private static readonly Logger _Logger = LogManager.GetCurrentClassLogger();
 
         public event EventHandler KkmStateChanged;
-        public event EventHandler<KKMLib.Logic.PrintArgs> CheckPrintComplete;
+        public event EventHandler<KKMAgent.Logic.PrintArgs> CheckPrintComplete;
         public event EventHandler RestartApp;
 
         public readonly ServiceCheckPrinter ServiceCheckPrinter = new ServiceCheckPrinter();
@@ -114,16 +114,16 @@ namespace KKMAgent.Logic
                 {
                     KKM.TextPrinter.PrintCheckMultilineTemplate(a_values, a_template);
                 }
-                catch (AnotherCheckOpenException e)
+                catch (KKMAgent.KKM.AnotherCheckOpenException e)
                 {
                     _Logger.Warn("Agent error {0} {1}", e, e.InnerException);
                     KKM.CancelCurrentCheck();
                 }
-                catch (ToLongSessionException)
+                catch (KKMAgent.KKM.ToLongSessionException)
                 {
                     _Logger.Warn("Agent error ToLongSessionException");
                 }
-                catch (DeviceIsNotConnected)
+                catch (KKMAgent.KKM.DeviceIsNotConnected)
                 {
                     _Logger.Error("Agent error DeviceIsNotConnected");
                     KKM = null;
@@ -144,17 +144,17 @@ namespace KKMAgent.Logic
                 {
                     return ProcessKKmOrderIn(order);
                 }
-                catch (AnotherCheckOpenException e)
+                catch (KKMAgent.KKM.AnotherCheckOpenException e)
                 {
                     _Logger.Warn("Agent error {0} {1}", e, e.InnerException);
                     KKM.CancelCurrentCheck();
                 }
-                catch (ToLongSessionException)
+                catch (KKMAgent.KKM.ToLongSessionException)
                 {
                     _Logger.Warn("Agent error ToLongSessionException");
                     KKM.PrintReport(true, order.CashierName);
                 }
-                catch (DeviceIsNotConnected)
+                catch (KKMAgent.KKM.DeviceIsNotConnected)
                 {
                     _Logger.Error("Agent error DeviceIsNotConnected");
                     KKM = null;

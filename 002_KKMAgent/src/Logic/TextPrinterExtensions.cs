@@ -17,13 +17,13 @@ namespace KKMAgent.Logic
         /// <param name="text"></param>
         public static void PrintCheckMultiline(this ITextPrinter printer, string text, string qr = null)
         {
-            printer.OpenCheck();
+            printer.OpenCheck(null);
             printer.PrintTextMultiline(text);
             if (!string.IsNullOrEmpty(qr))
             {
                 printer.PrintQrCode(qr);
             }
-            printer.CloseCheck();
+            printer.CloseCheck(null);
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace KKMAgent.Logic
         /// </summary>
         public static void PrintCheckMultilineTemplate<T>(this ITextPrinter a_printer, TemplateValues a_values, T a_template)
         {
-            a_printer.OpenCheck();
+            a_printer.OpenCheck(null);
             BlankConfig blankTemplate = a_template as BlankConfig;
             if (blankTemplate != null)
             {
@@ -321,7 +321,7 @@ namespace KKMAgent.Logic
                 a_printer.PrintString("\n");
                 a_printer.PrintString("\n");
             }
-            a_printer.CloseCheck();
+            a_printer.CloseCheck(null);
         }
 
         /// <summary>

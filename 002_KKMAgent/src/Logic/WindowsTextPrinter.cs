@@ -1,6 +1,6 @@
 using KKMCommon.Messages;
-using KKMLib.KKM;
-using KKMLib.Logic;
+using KKMAgent.KKM;
+using KKMAgent.Logic;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -12,7 +12,8 @@ namespace KKMAgent.Printer
 	{
 		public static string Currency = "₽";
 
-		public static TemplateValues GetTemplateValues(this PrintOrderBlank blank, bool a_devicesJapan = true, bool a_devicesPizza = true, bool a_isDubai = false)
+		/// <param name="a_isFiscal">The blank goes to the register as text, which formats the values itself.</param>
+		public static TemplateValues GetTemplateValues(this PrintOrderBlank blank, bool a_isFiscal, bool a_devicesJapan = true, bool a_devicesPizza = true, bool a_isDubai = false)
 		{
 			// Currency is a static field that each call overwrites, and ToMoneyString reads it.
 			// Concurrent calls with different currencies would interfere.
