@@ -29,7 +29,6 @@ namespace KKMAgent.Tests
             var name = "test_" + Guid.NewGuid().ToString("N");
             Use(ch =>
             {
-                ch.ExchangeDeclare(exchange, "direct", true);
                 ch.QueueDeclare(name, false, false, false, new Dictionary<string, object> { { "x-expires", 120000 } });
                 ch.QueueBind(name, exchange, routeKey);
             });

@@ -4,6 +4,7 @@ using System.Threading;
 using KKMCommon.Manager;
 using KKMCommon.Messages;
 using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
 using Xunit;
 
 namespace KKMAgent.Tests.KKMCommon
@@ -11,6 +12,11 @@ namespace KKMAgent.Tests.KKMCommon
     public class MessageManagerTests
     {
         private const string Exchange = "test_exchange";
+
+        static MessageManagerTests()
+        {
+            Broker.Use(ch => ch.ExchangeDeclare(Exchange, "direct", true));
+        }
 
         [Fact]
         public void KkmPrintIsRoutedByItsAgentId()
