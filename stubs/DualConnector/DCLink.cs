@@ -1,6 +1,6 @@
 // Stand-in for the Inpass card terminal library (DualConnector: DCLink, SAPacket, ISAPacket), written
 // from the agent's calls. It is a terminal kept in memory: it approves a positive amount with a reference
-// number, refuses a zero amount as a terminal does, and answers shift close and statistics with slips of
+// number after the moment a card takes, refuses a zero amount as a terminal does, and answers shift close and statistics with slips of
 // its own running totals. A slip comes in ReceiptData between the 0xDF^^ and ~ marks.
 using System;
 using System.Globalization;
@@ -41,6 +41,7 @@ namespace DualConnector
         private const int OperationCloseShift = 59;
         private const int OperationStatistics = 63;
 
+        private const int CardTime = 1000;
         private static readonly object _Lock = new object();
         private static int _Reference = 100000;
         private static int _Payments;
@@ -75,6 +76,8 @@ namespace DualConnector
                         response.TextResponse = "ОТКАЗ: НЕВЕРНАЯ СУММА";
                         return response;
                     }
+                    // The customer takes a moment to present the card.
+                    System.Threading.Thread.Sleep(CardTime);
                     var payment = request.OperationCode == OperationPayment;
                     if (payment) { _Payments++; _PaymentsSum += amount; }
                     else { _Refunds++; _RefundsSum += amount; }

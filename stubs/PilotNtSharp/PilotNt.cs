@@ -1,6 +1,6 @@
 // Stand-in for the Sberbank card terminal library (PilotNtSharp: PilotNt, PaymentResponse), written
 // from the agent's calls. It is a terminal kept in memory: it approves a positive amount with a reference
-// number and a card hash, refuses a zero amount as a terminal does, and answers shift close, statistics
+// number and a card hash after the moment a card takes, refuses a zero amount as a terminal does, and answers shift close, statistics
 // and the service menu with slips of its own running totals.
 using System;
 using System.Globalization;
@@ -20,6 +20,7 @@ namespace PilotNtSharp
 
     public class PilotNt
     {
+        private const int CardTime = 1000;
         private static readonly object _Lock = new object();
         private static int _Reference = 200000;
         private static int _Payments;
@@ -45,6 +46,8 @@ namespace PilotNtSharp
             {
                 if (amount <= 0)
                     return new PaymentResponse { ResponseCode = 4, ErrorMessage = "Неверная сумма" };
+                // The customer takes a moment to present the card.
+                System.Threading.Thread.Sleep(CardTime);
                 if (payment) { _Payments++; _PaymentsSum += amount; }
                 else { _Refunds++; _RefundsSum += amount; }
                 var rnn = (++_Reference).ToString("D12");
