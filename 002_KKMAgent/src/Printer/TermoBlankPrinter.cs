@@ -8,8 +8,8 @@ using NLog;
 namespace KKMAgent.Printer
 {
 	/// <summary>
-	/// Prints a TermoConfig template on a thermal printer: one item per row, all on one page of
-	/// their total height.
+	/// Prints a TermoConfig template on a thermal printer: one item per row, all on one page, as long
+	/// as the items when they are longer than the printer's page.
 	/// </summary>
 	public class TermoBlankPrinter
 	{
@@ -32,9 +32,14 @@ namespace KKMAgent.Printer
 			pd.DocumentName = documentName;
 			pd.PrinterSettings.PrinterName = printerName;
 			var paper = pd.DefaultPageSettings.PaperSize;
-			var graphics = pd.PrinterSettings.CreateMeasurementGraphics();
-			var height = items.Sum(item => item.GetHeight(graphics)) + (y ?? 0);
-			pd.DefaultPageSettings.PaperSize = new PaperSize(documentName, paper.Width, Math.Max(height, 1));
+			int height;
+			using (var bitmap = new Bitmap(1, 1))
+			using (var graphics = Graphics.FromImage(bitmap))
+			{
+				height = items.Sum(item => item.GetHeight(graphics)) + (y ?? 0);
+			}
+			// A sheet longer than the printer's page gets one page of its own length.
+			pd.DefaultPageSettings.PaperSize = new PaperSize(documentName, paper.Width, Math.Max(height, paper.Height));
 			pd.PrintPage += (o, e) =>
 			{
 				try
