@@ -25,6 +25,7 @@ namespace KKMAgent.Tests
         public readonly string Dir;
         private readonly Dictionary<string, string> _Settings;
         private Process _Process;
+        private bool _OwnsHttp;
 
         public AgentProcess(Dictionary<string, string> settings = null, Dictionary<string, string> appSettings = null)
         {
@@ -87,6 +88,7 @@ namespace KKMAgent.Tests
             _Process = Process.Start(start);
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
+            _OwnsHttp = waitForHttp;
             if (waitForHttp && !Broker.WaitFor(() => Answers(), 60))
                 throw new Exception("The agent did not answer on its HTTP port. Log:\n" + Log);
             return this;
@@ -112,7 +114,8 @@ namespace KKMAgent.Tests
             _Process.Kill();
             _Process.WaitForExit();
             // The next agent binds the same HTTP port.
-            Broker.WaitFor(() => !Answers(), 10);
+            if (_OwnsHttp)
+                Broker.WaitFor(() => !Answers(), 10);
         }
 
         public void Dispose()
