@@ -44,6 +44,24 @@ namespace KKMAgent.Tests.Agent
         }
 
         [Fact]
+        public void ResponseIsSentOnceTheBrokerIsBack()
+        {
+            using (var agent = new AgentProcess(Inpass).Start())
+            {
+                var responses = Broker.NewQueue("kkm_cashless_res", "");
+                agent.Publish("kkm_auto_cashless", new { Amount = 75m });
+                // The terminal takes a second for the card; the broker drops the agent meanwhile.
+                System.Threading.Thread.Sleep(300);
+                Broker.Ctl("close_all_connections test");
+
+                var response = JObject.Parse(Broker.Get(responses, 30));
+
+                Assert.Equal(75m, (decimal)response["amount"]);
+                Assert.Contains("SendCashlessPayment", agent.Log);
+            }
+        }
+
+        [Fact]
         public void ResponseLeftOnDiskIsSentOnceTheBrokerIsThere()
         {
             using (var agent = new AgentProcess(Inpass))
