@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using RabbitMQ.Client;
 
 namespace KKMAgent.Tests
 {
@@ -121,6 +122,8 @@ namespace KKMAgent.Tests
         public void Dispose()
         {
             Stop();
+            foreach (var queue in new[] { "PrintCheck_", "PrintKkmService_", "Payment_", "PrintBlank_", "RoutingSheet_" })
+                Broker.Use(ch => ch.QueueDelete(queue + Id, false, false));
         }
 
         public static string Post(string path, object body)
@@ -149,7 +152,8 @@ namespace KKMAgent.Tests
         private static void CopyDirectory(string from, string to)
         {
             Directory.CreateDirectory(to);
-            foreach (var file in Directory.GetFiles(from))
+            // What a run of the build left beside it (its tape, its labels) stays there.
+            foreach (var file in Directory.GetFiles(from).Where(f => !f.EndsWith(".txt") && !f.EndsWith(".xml")))
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
         }
     }
