@@ -41,7 +41,7 @@ namespace DualConnector
         private const int OperationCloseShift = 59;
         private const int OperationStatistics = 63;
 
-        private const int CardTime = 1000;
+        private const int CardTime = 2000;
         private static readonly object _Lock = new object();
         private static int _Reference = 100000;
         private static int _Payments;

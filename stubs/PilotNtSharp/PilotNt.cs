@@ -20,7 +20,7 @@ namespace PilotNtSharp
 
     public class PilotNt
     {
-        private const int CardTime = 1000;
+        private const int CardTime = 2000;
         private static readonly object _Lock = new object();
         private static int _Reference = 200000;
         private static int _Payments;

@@ -50,8 +50,8 @@ namespace KKMAgent.Tests.Agent
             {
                 var responses = Broker.NewQueue("kkm_cashless_res", "");
                 agent.Publish("kkm_auto_cashless", new { Amount = 75m });
-                // The terminal takes a second for the card; the broker drops the agent meanwhile.
-                System.Threading.Thread.Sleep(300);
+                // The terminal waits for the card; the broker drops the agent meanwhile.
+                Assert.True(Broker.WaitFor(() => agent.Log.Contains("Start payment 75")));
                 Broker.Ctl("close_all_connections test");
 
                 var response = JObject.Parse(Broker.Get(responses, 30));
