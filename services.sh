@@ -11,10 +11,14 @@ for i in $(seq 60); do
     sleep 2
 done
 rabbitmqctl -q import_definitions "$PWD/002_KKMAgent/rabbitmq-definitions.json"
-if ! lpstat -r >/dev/null 2>&1; then
+# lpstat -r answers 0 whether or not the scheduler runs, so its words are read.
+if ! lpstat -r 2>/dev/null | grep -q "is running"; then
     mkdir -p /run/cups
     cupsd
-    sleep 2
+    for i in $(seq 30); do
+        lpstat -r 2>/dev/null | grep -q "is running" && break
+        sleep 1
+    done
 fi
 if ! lpstat -p PDF >/dev/null 2>&1; then
     lpadmin -p PDF -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd -E
