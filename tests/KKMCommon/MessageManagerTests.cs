@@ -56,6 +56,45 @@ namespace KKMAgent.Tests.KKMCommon
         }
 
         [Fact]
+        public void CallbackThatAcksAndThenFailsKeepsItsChannel()
+        {
+            var queue = Broker.NewQueue(Exchange, "k");
+            var received = new List<string>();
+            using (var manager = new MessageManager(new[] { Broker.Url }, 1))
+            {
+                manager.SubscribeQueueCallback<KkmPrint>(queue, (m, cb) =>
+                {
+                    cb(true);
+                    lock (received) received.Add(m.OrderNo);
+                    throw new InvalidOperationException("after the acknowledgement");
+                });
+                Broker.Publish(Exchange, "k", "{\"OrderNo\":\"3\"}");
+                Assert.True(Broker.WaitFor(() => received.Contains("3")));
+                Thread.Sleep(2000);
+                Broker.Publish(Exchange, "k", "{\"OrderNo\":\"4\"}");
+
+                Assert.True(Broker.WaitFor(() => received.Contains("4")));
+                Assert.Equal(new[] { "3", "4" }, received);
+            }
+        }
+
+        [Fact]
+        public void TransactionIsCommittedOnTheChannelOpenedAfterAReconnect()
+        {
+            var queue = Broker.NewQueue(Exchange, "t");
+            using (var manager = new MessageManager(new[] { Broker.Url }, 1))
+            {
+                manager.BeginTransaction();
+                Broker.Ctl("close_all_connections test");
+                Thread.Sleep(8000);
+                manager.SendMessage(Exchange, "t", new { OrderNo = "tx" });
+                manager.Commit();
+            }
+
+            Assert.Equal("tx", (string)JObject.Parse(Broker.Get(queue))["OrderNo"]);
+        }
+
+        [Fact]
         public void UniqQueueIsRefusedToASecondConnection()
         {
             var name = "UniqQueue_" + Guid.NewGuid().ToString("N");
@@ -89,6 +128,15 @@ namespace KKMAgent.Tests.KKMCommon
             var queue = Broker.NewQueue(Exchange, "i");
             using (var manager = new MessageManager(new[] { Broker.Url }, 1))
                 Assert.Throws<IncompatibleQueueException>(() => manager.CreateAndBindQueue(queue, Exchange, "i"));
+
+            // A manager with a connection of its own, in a transaction, closes it, though the broker
+            // closed its channel.
+            var connections = Broker.Ctl("-q list_connections name").Split('\n').Length;
+            var own = new MessageManager(1, Broker.Url);
+            own.BeginTransaction();
+            Assert.Throws<IncompatibleQueueException>(() => own.CreateAndBindQueue(queue, Exchange, "i"));
+            own.Dispose();
+            Assert.True(Broker.WaitFor(() => Broker.Ctl("-q list_connections name").Split('\n').Length == connections));
         }
 
         [Fact]

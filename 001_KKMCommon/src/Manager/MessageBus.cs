@@ -122,9 +122,21 @@ namespace KKMCommon.Manager
 
         public void Dispose()
         {
-            // This does not close the current connection. It only stops reconnecting.
+            // Stops reconnecting, closes the connection and leaves the cache, so the next
+            // GetOrConnect connects anew.
             _IsDisposed = true;
 			_reconnectTimer?.Stop();
+			_reconnectTimer?.Dispose();
+			lock (_InstanceLock)
+			{
+				_Instances.Remove(String.Join(",", _connectionStrings));
+			}
+			try
+			{
+				_Connection?.Close();
+			}
+			catch (AlreadyClosedException) { }
+			catch (System.IO.IOException) { }
 		}
         #endregion
 
@@ -135,8 +147,11 @@ namespace KKMCommon.Manager
         /// <returns></returns>
         public IModel CreateChannel()
         {
-			// Throws if called while _Connection is null during a reconnect.
-			return _Connection.CreateModel();
+			// While a reconnect has no connection yet, the caller gets a connection error.
+			var connection = _Connection;
+			if (connection == null)
+				throw new QueueConnectionErrorException();
+			return connection.CreateModel();
         }
 		#endregion
 
@@ -207,6 +222,9 @@ namespace KKMCommon.Manager
 				// Disposed and cleared after success, so the next shutdown creates a fresh timer.
 				_reconnectTimer.Dispose();
 				_reconnectTimer = null;
+				// A connection that shut down before the timer was cleared found it still set.
+				if (!(_Connection?.IsOpen ?? false))
+					StartReconnect();
 			}
 			catch (Exception ex)
 			{
@@ -468,14 +486,14 @@ namespace KKMCommon.Manager
                 properties,
                 body);
 
+            // Set by the callback. It must be set before the awaited task finishes, or the
+            // message gets requeued; once set, an error no longer rejects the settled message.
+            bool wasCalled = false;
             try
             {
                 var json = Encoding.UTF8.GetString(body);
                 var obj = JsonConvert.DeserializeObject<T>(json);
 
-                // Set by the callback. It must be set before the awaited task finishes, or the
-                // message gets requeued.
-                bool wasCalled = false;
                 await _OnMessage.Invoke(obj, (success) =>
                 {
                     if (success)
@@ -495,7 +513,8 @@ namespace KKMCommon.Manager
                 Thread.Sleep(1000);
                 try
                 {
-                    _Channel.BasicReject(deliveryTag, true);
+                    if (!wasCalled)
+                        _Channel.BasicReject(deliveryTag, true);
                 }
                 catch
                 {
@@ -568,6 +587,9 @@ namespace KKMCommon.Manager
                 properties,
                 body);
 
+            // Set once the handler has acknowledged or rejected the message; an error after that
+            // does not settle it a second time.
+            bool wasCalled = false;
             try
             {
                 var json = Encoding.UTF8.GetString(body);
@@ -585,6 +607,7 @@ namespace KKMCommon.Manager
                     obj,
                     (success) =>
                     {
+                        wasCalled = true;
                         if (success)
                             _Channel.BasicAck(deliveryTag, false);
                         else
@@ -597,7 +620,8 @@ namespace KKMCommon.Manager
                 Thread.Sleep(1000);
                 try
                 {
-                    _Channel.BasicReject(deliveryTag, true);
+                    if (!wasCalled)
+                        _Channel.BasicReject(deliveryTag, true);
                 }
                 catch
                 {

@@ -100,6 +100,9 @@ namespace KKMCommon.Manager
             // Limits unacknowledged deliveries per consumer to the prefetch count, because global
             // is false.
             _Channel.BasicQos(0, _prefechCount, false);
+            // A channel opened after a reconnect keeps the transaction mode of the one it replaces.
+            if (_IsInTransaction)
+                _Channel.TxSelect();
         }
 
         private void OnReconnected(object sender, EventArgs args)
@@ -289,11 +292,17 @@ namespace KKMCommon.Manager
                 _ConnectionManager.Reconnected -= OnReconnected;
             if (_reconnectTimer != null)
                 _reconnectTimer.Stop();
-            if (_IsInTransaction)
-                Rollback();
+            // The channel may already be closed by the broker; the connection is closed all the same.
             try
             {
+                if (_IsInTransaction)
+                    Rollback();
                 _Channel.Close();
+            }
+            catch (AlreadyClosedException) { }
+            catch (IOException) { }
+            try
+            {
                 _Connection?.Close();
             }
             catch (AlreadyClosedException) { }
