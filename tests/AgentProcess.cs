@@ -27,6 +27,7 @@ namespace KKMAgent.Tests
         private readonly Dictionary<string, string> _Settings;
         private Process _Process;
         private bool _OwnsHttp;
+        public readonly Dictionary<string, string> EnvironmentVariables = new Dictionary<string, string>();
 
         public AgentProcess(Dictionary<string, string> settings = null, Dictionary<string, string> appSettings = null)
         {
@@ -86,6 +87,8 @@ namespace KKMAgent.Tests
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["KKM_TAPE"] = TapePath;
             start.EnvironmentVariables["FENLEFEN_LABELS"] = LabelsPath;
+            foreach (var variable in EnvironmentVariables)
+                start.EnvironmentVariables[variable.Key] = variable.Value;
             _Process = Process.Start(start);
             _Process.BeginOutputReadLine();
             _Process.BeginErrorReadLine();
@@ -126,11 +129,13 @@ namespace KKMAgent.Tests
                 Broker.Use(ch => ch.QueueDelete(queue + Id, false, false));
         }
 
-        public static string Post(string path, object body)
+        public static string Post(string path, object body, string origin = null)
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                if (origin != null)
+                    client.Headers["Origin"] = origin;
                 return client.UploadString("http://127.0.0.1:12888" + path, body as string ?? JsonConvert.SerializeObject(body));
             }
         }

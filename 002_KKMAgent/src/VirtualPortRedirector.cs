@@ -17,6 +17,9 @@ namespace KKMAgent {
         private readonly Dictionary<int, SerialPort> _virtualPorts = new Dictionary<int, SerialPort>();
         private readonly Dictionary<int, DataTransfer> _transferQueue = new Dictionary<int, DataTransfer>();
         private readonly Timer _timer = new Timer(1000);
+        // The ports' data events and the timer run on pool threads; the queue and the owner are
+        // touched under this lock only.
+        private readonly object _lock = new object();
 
         /// <summary>
         /// Забираем управление компортом
@@ -24,28 +27,34 @@ namespace KKMAgent {
         private void virtualPort_DataReceived(object sender, SerialDataReceivedEventArgs e) {
             var port = (SerialPort)sender;
 
-            var transfer = GetDataTransferByPort(port);
-            var inData = ReadPortData(port);
-            transfer.AddPortData(inData);
+            lock (_lock) {
+                var transfer = GetDataTransferByPort(port);
+                var inData = ReadPortData(port);
+                transfer.AddPortData(inData);
 
-            if (_currentDataTransfer == null) {
-                _currentDataTransfer = transfer;
+                if (_currentDataTransfer == null) {
+                    _currentDataTransfer = transfer;
+                }
+
+                // Only the owner's incoming data resets the idle count, so another port's traffic
+                // cannot extend the owner's turn.
+                if (_currentDataTransfer == transfer) {
+                    _currentDataTransfer.resetTime();
+                }
+
+                CheckQueue();
             }
-
-            // Only the owner's incoming data resets the idle count, so another port's traffic
-            // cannot extend the owner's turn.
-            if (_currentDataTransfer == transfer) {
-                _currentDataTransfer.resetTime();
-            }
-
-            CheckQueue();
         }
 
         private void realPort_DataReceived(object sender, SerialDataReceivedEventArgs e) {
-            // Data arriving from the real port with no owner is left unread in the buffer.
-            if (_currentDataTransfer != null) {
-                SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
-                CheckQueue();
+            // Data arriving from the real port with no owner is a late reply to a port whose turn
+            // is over: it is read and dropped, so it is not taken for the next owner's answer.
+            lock (_lock) {
+                var inData = ReadPortData(_realPort);
+                if (_currentDataTransfer != null) {
+                    SendData(_currentDataTransfer.Port, inData);
+                    CheckQueue();
+                }
             }
         }
 
@@ -83,15 +92,17 @@ namespace KKMAgent {
         /// flushed.
         /// </summary>
         private void timer_Elapsed(object sender, ElapsedEventArgs e) {
-            if (_currentDataTransfer != null) {
-                _currentDataTransfer.increaseTime();
-                if (_currentDataTransfer.IsComplete) {
-                    _transferQueue.Remove(_currentDataTransfer.portId);
-                    _currentDataTransfer = null;
-                    foreach (var transfer in _transferQueue) {
-                        _currentDataTransfer = transfer.Value;
-                        CheckQueue();
-                        break;
+            lock (_lock) {
+                if (_currentDataTransfer != null) {
+                    _currentDataTransfer.increaseTime();
+                    if (_currentDataTransfer.IsComplete) {
+                        _transferQueue.Remove(_currentDataTransfer.portId);
+                        _currentDataTransfer = null;
+                        foreach (var transfer in _transferQueue) {
+                            _currentDataTransfer = transfer.Value;
+                            CheckQueue();
+                            break;
+                        }
                     }
                 }
             }
@@ -106,17 +117,23 @@ namespace KKMAgent {
             if (IsRun == false) {
                 OpenPort(_realPort);
                 _realPort.DataReceived += realPort_DataReceived;
+                IsRun = true;
 
                 // Only ports registered through SetPort before Run are opened; ports added later
-                // are not opened until Stop and Run again.
-                foreach (var virtualPort in _virtualPorts) {
-                    var port = virtualPort.Value;
-                    OpenPort(port);
+                // are not opened until Stop and Run again. A port that fails to open closes them
+                // all again, so Run can be tried anew.
+                try {
+                    foreach (var virtualPort in _virtualPorts) {
+                        var port = virtualPort.Value;
+                        OpenPort(port);
 
-                    port.DataReceived += virtualPort_DataReceived;
+                        port.DataReceived += virtualPort_DataReceived;
+                    }
                 }
-
-                IsRun = true;
+                catch (Exception) {
+                    Stop();
+                    throw;
+                }
             }
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for the Inpass card terminal library (DualConnector: DCLink, SAPacket, ISAPacket), written
 // from the agent's calls. It is a terminal kept in memory: it approves a positive amount with a reference
 // number after the moment a card takes, refuses a zero amount as a terminal does, and answers shift close and statistics with slips of
-// its own running totals. A slip comes in ReceiptData between the 0xDF^^ and ~ marks.
+// its own running totals. A slip comes in ReceiptData between the 0xDF^^ and ~ marks. With INPASS_TERMINAL=off
+// it is unplugged: every exchange fails as the link fails with no terminal.
 using System;
 using System.Globalization;
 using System.Text;
@@ -55,6 +56,12 @@ namespace DualConnector
 
         public int Exchange(ref ISAPacket request, ref ISAPacket response, int timeout)
         {
+            // INPASS_TERMINAL=off: the terminal is unplugged, and the link answers as it does then.
+            if (Environment.GetEnvironmentVariable("INPASS_TERMINAL") == "off")
+            {
+                ErrorDescription = "Connection error.";
+                return -1;
+            }
             lock (_Lock)
             {
                 response = Answer(request);

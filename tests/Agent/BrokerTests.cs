@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,6 +22,11 @@ namespace KKMAgent.Tests.Agent
 
                 Assert.Contains("первому агенту", first.WaitTape("первому агенту"));
                 Assert.Equal("", second.Tape);
+                // Each failed try leaves no channel behind on the second agent's connection, the newest one.
+                Assert.True(Broker.WaitFor(() => Regex.Matches(second.Log, "CheckUniqQueue UniqQueue_").Count >= 3, 30));
+                var channels = Broker.Ctl("-q list_connections connected_at channels").Split('\n').Where(l => l.Length > 0 && char.IsDigit(l[0]))
+                    .Select(l => l.Split('\t')).OrderBy(c => long.Parse(c[0])).Last()[1];
+                Assert.True(int.Parse(channels) <= 1, channels + " channels");
             }
         }
 

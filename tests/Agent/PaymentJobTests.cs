@@ -163,6 +163,19 @@ namespace KKMAgent.Tests.Agent
         }
 
         [Fact]
+        public void ShiftCloseWithTheTerminalUnpluggedAnswersTheLinkError()
+        {
+            var agent = new AgentProcess(Inpass);
+            agent.EnvironmentVariables["INPASS_TERMINAL"] = "off";
+            using (agent.Start())
+            {
+                var shift = JObject.Parse(AgentProcess.Post("/cashless/closeShift", ""));
+
+                Assert.Equal("НЕТ СВЯЗИ С ТЕРМИНАЛОМ", (string)shift["message"]);
+            }
+        }
+
+        [Fact]
         public void DefaultDeviceWithoutItsLibraryAnswersAnErrorAndHasNoQueue()
         {
             using (var agent = new AgentProcess().Start())

@@ -235,6 +235,22 @@ namespace KKMAgent.Tests.Agent
         }
 
         [Fact]
+        public void HttpRequestFromABrowserPageIsRefused()
+        {
+            using (var agent = new AgentProcess().Start())
+            {
+                var refused = JObject.Parse(AgentProcess.Post("/kkm/text", new { Text = "Со страницы" }, "http://example.org"));
+                var answered = JObject.Parse(AgentProcess.Post("/kkm/text", new { Text = "Из программы" }));
+
+                Assert.False((bool)refused["success"]);
+                Assert.Equal("Запросы из браузера не принимаются", (string)refused["message"]);
+                Assert.True((bool)answered["success"]);
+                Assert.DoesNotContain("Со страницы", agent.Tape);
+                Assert.Contains("Из программы", agent.Tape);
+            }
+        }
+
+        [Fact]
         public void HttpReportsTextReprintAndUnknownPath()
         {
             using (var agent = new AgentProcess().Start())

@@ -125,11 +125,16 @@ namespace KKMAgent.KKM
         public void CloseCheck()
         {
             ExecuteCommand((fp) => { return fp.closeReceipt();}, "close check");
-            // Loops until the status query itself succeeds. There is no retry limit, so a register
-            // that never answers keeps this thread here.
-            while (_Atol.checkDocumentClosed() < 0)
+            // Asks again, for about ten seconds, while the device cannot report whether the document
+            // closed.
+            for (var i = 0; _Atol.checkDocumentClosed() < 0; i++)
             {
                 Logger.Warn("checkDocumentClosed: "+_Atol.errorDescription());
+                if (i == 100)
+                {
+                    throw new Exception("Не удалось проверить закрытие документа");
+                }
+                System.Threading.Thread.Sleep(100);
             }
 
             // A receipt that is still open after close is cancelled before throwing, so the next
@@ -274,6 +279,10 @@ namespace KKMAgent.KKM
                     // The second failure's code replaces the first, so the mapping below reflects
                     // the retried attempt.
                     errorCode = _Atol.errorCode();
+                    connectionError = errorCode == (int)Constants.LIBFPTR_ERROR_CONNECTION_DISABLED ||
+                        errorCode == (int)Constants.LIBFPTR_ERROR_NO_CONNECTION ||
+                        errorCode == (int)Constants.LIBFPTR_ERROR_PORT_NOT_AVAILABLE ||
+                        errorCode == (int)Constants.LIBFPTR_ERROR_PORT_BUSY;
                 }
                 if(connectionError)
                 {

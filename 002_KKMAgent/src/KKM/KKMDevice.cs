@@ -31,12 +31,21 @@ namespace KKMAgent.KKM
             // into it.
             _Driver = CreateKKMDriver();
 
-            FindPort();
-            TextPrinter = new KKMTextPrinter(_Driver, CancelCurrentCheck);
-            KkmInfo = DeviceInfo();
-            // Drops any receipt left open on the device, for example by an interrupted earlier
-            // run, so the first OpenCheck starts clean.
-            CancelCurrentCheck();
+            try
+            {
+                FindPort();
+                TextPrinter = new KKMTextPrinter(_Driver, CancelCurrentCheck);
+                KkmInfo = DeviceInfo();
+                // Drops any receipt left open on the device, for example by an interrupted earlier
+                // run, so the first OpenCheck starts clean.
+                CancelCurrentCheck();
+            }
+            catch
+            {
+                // No caller gets an object to dispose, so the driver is released here.
+                Dispose();
+                throw;
+            }
         }
 
         private static IKKMDriver CreateKKMDriver()
@@ -614,18 +623,17 @@ namespace KKMAgent.KKM
         {
             if (count == 1)
             {
-                // The ".00" format omits the leading zero below 1, so 0.5 prints as ".50".
-                return price.ToString(".00", CultureInfo.InvariantCulture) + " =" + price.ToString(".00", CultureInfo.InvariantCulture);
+                return price.ToString("0.00", CultureInfo.InvariantCulture) + " =" + price.ToString("0.00", CultureInfo.InvariantCulture);
             }
             else
             {
-                return count.ToString(".00", CultureInfo.InvariantCulture) + " X " + price.ToString(".00", CultureInfo.InvariantCulture) + " =" + (count * price).ToString(".00", CultureInfo.InvariantCulture);
+                return count.ToString("0.00", CultureInfo.InvariantCulture) + " X " + price.ToString("0.00", CultureInfo.InvariantCulture) + " =" + (count * price).ToString("0.00", CultureInfo.InvariantCulture);
             }
         }
 
         private static string FormatMoney(decimal amount)
         {
-            return "=" + amount.ToString(".00", CultureInfo.InvariantCulture);
+            return "=" + amount.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         private void PrintDiscount(KkmPrint task)

@@ -78,9 +78,9 @@ namespace KKMAgent.KKM
         public void PrintLargeTextLeftAndRight(string left, string right)
         {
             var l = GetCharLineLength();
-            // Large text is double width, so only half the line is available. The pad count is not
-            // clamped: if the strings exceed l/2 the string constructor throws.
-            string str = left + new string(' ', l / 2 - right.Length - left.Length) + right;
+            // Large text is double width, so only half the line is available. With no room, the
+            // halves are joined by one space, as in PrintLeftAndRigth.
+            string str = left + new string(' ', Math.Max(1, l / 2 - right.Length - left.Length)) + right;
 
             PrintLargeText(str, KKmPrintStringAlign.Left);
         }
@@ -88,9 +88,9 @@ namespace KKMAgent.KKM
         public void PrintLargeTextLeftAndRightThird(string a_left, string a_center, string a_right)
         {
             int l = GetCharLineLength();
-            // Three columns of l/3 each; too-long text gives a negative count here as well.
-            string str = a_left + new string(' ', l / 3 - a_center.Length - a_left.Length) + a_center;
-            str = str + new string(' ', l / 3 - a_right.Length - a_center.Length) + a_right;
+            // Three columns of l/3 each; too-long texts are parted by one space.
+            string str = a_left + new string(' ', Math.Max(1, l / 3 - a_center.Length - a_left.Length)) + a_center;
+            str = str + new string(' ', Math.Max(1, l / 3 - a_right.Length - a_center.Length)) + a_right;
 
             PrintLargeText(str, KKmPrintStringAlign.Left);
         }
@@ -120,9 +120,7 @@ namespace KKMAgent.KKM
             }
             else
             {
-                // A left text exactly cf-2 long gets no padding, so the next column starts two
-                // characters early.
-                if (a_left.Length < cf - 2)
+                if (a_left.Length <= cf - 2)
                 {
                     str1 += new string(sym, cf - a_left.Length);
                 }
@@ -163,7 +161,7 @@ namespace KKMAgent.KKM
             }
             else
             {
-                if (a_left.Length < c - 2)
+                if (a_left.Length <= c - 2)
                 {
                     str1 += new string(sym, c - a_left.Length);
                 }

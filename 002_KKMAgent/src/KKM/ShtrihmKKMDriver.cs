@@ -150,14 +150,14 @@ namespace KKMAgent.KKM
 
         private void ExecuteCommand(Func<DrvFR, int> fn, string cmdName)
         {
-            // A negative result is retried once after 3 s. If the retry fails, the first result is
-            // still what the checks below see.
+            // A negative result is retried once after 3 s. If the retry fails, its result is what
+            // the checks below see.
             var result = fn(_driver);
             if(result < 0)
             {
                 Logger.Debug($"Ошибка {result}: {_driver.ResultCodeDescription}");
                 System.Threading.Thread.Sleep(3000);
-                if(fn(_driver) == 0)
+                if((result = fn(_driver)) == 0)
                 {
                     return;
                 }

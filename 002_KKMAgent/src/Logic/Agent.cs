@@ -78,11 +78,13 @@ namespace KKMAgent.Logic {
             }
             catch (QueueConnectionErrorException ex) {
                 _Logger.Warn("QueueConnectionErrorException {0} {1}", ex, ex.InnerException);
+                _MessageManager?.Dispose();
                 _MessageManager = null;
                 StartReconnectTimer();
             }
             catch (Exception ex) {
                 _Logger.Warn($"TryConnect other error {ex} {ex.Message}");
+                _MessageManager?.Dispose();
                 _MessageManager = null;
                 StartReconnectTimer();
             }
@@ -93,7 +95,7 @@ namespace KKMAgent.Logic {
         /// <summary>
         /// Throws on any broker failure, including a duplicate unique queue. Callers treat every
         /// throw as "retry later". _MessageManager is set before subscribing, so a partial failure
-        /// leaves it non-null until the caller clears it.
+        /// leaves it non-null until the caller disposes and clears it.
         /// </summary>
         private void TryConnect(bool createQueues = true) {
             var connectionString = ConfigurationManager.ConnectionStrings["MQ"].ConnectionString;
@@ -188,6 +190,8 @@ namespace KKMAgent.Logic {
                         TryConnect(true);
                     }
                     catch (Exception) {
+                        _MessageManager?.Dispose();
+                        _MessageManager = null;
                         System.Threading.Thread.Sleep(5000);
                         continue;
                     }

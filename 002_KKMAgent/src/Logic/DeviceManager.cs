@@ -103,7 +103,14 @@ namespace KKMAgent.Logic
 
         public void ProcessCheckByFD(PrintCheckByFD request)
         {
-            KKM.RepeatCheckByNumber(request.FD);
+            lock (_kkmLock)
+            {
+                if (KKM == null)
+                {
+                    throw new Exception("ККМ не подключена");
+                }
+                KKM.RepeatCheckByNumber(request.FD);
+            }
         }
 
         public void ProcessKKMPrintNoFiscalData<T>(TemplateValues a_values, T a_template)
@@ -113,6 +120,7 @@ namespace KKMAgent.Logic
                 try
                 {
                     KKM.TextPrinter.PrintCheckMultilineTemplate(a_values, a_template);
+                    return;
                 }
                 catch (KKMAgent.KKM.AnotherCheckOpenException e)
                 {
@@ -122,6 +130,7 @@ namespace KKMAgent.Logic
                 catch (KKMAgent.KKM.ToLongSessionException)
                 {
                     _Logger.Warn("Agent error ToLongSessionException");
+                    throw;
                 }
                 catch (KKMAgent.KKM.DeviceIsNotConnected)
                 {
@@ -131,6 +140,9 @@ namespace KKMAgent.Logic
                     StartReconnectThread();
                     throw;
                 }
+
+                // The open check is cancelled, so the text is printed again.
+                KKM.TextPrinter.PrintCheckMultilineTemplate(a_values, a_template);
             }
         }
 
@@ -400,7 +412,7 @@ namespace KKMAgent.Logic
         {
             lock (_kkmLock)
             {
-                KKM.PrintReport(closeSession, null);
+                KKM.PrintReport(closeSession, cashierName);
             }
         }
 

@@ -32,24 +32,25 @@ namespace KKMAgent.Logic
                 {
                     try
                     {
-                        _Listener = new HttpListener();
+                        // The loop keeps its own listener, since Stop clears the field while it waits.
+                        var listener = _Listener = new HttpListener();
                         if (Properties.Settings.Default.HttpExternal)
                         {
-                            _Listener.Prefixes.Add("http://*:12888/");
+                            listener.Prefixes.Add("http://*:12888/");
                         }
                         else
                         {
-                            _Listener.Prefixes.Add("http://127.0.0.1:12888/");
+                            listener.Prefixes.Add("http://127.0.0.1:12888/");
                         }
 
-                        _Listener.Start();
+                        listener.Start();
 
-                        while (_Listener.IsListening)
+                        while (listener.IsListening)
                         {
-                            _Listener.BeginGetContext(GetContextCallback, null).AsyncWaitHandle.WaitOne();
+                            listener.BeginGetContext(GetContextCallback, listener).AsyncWaitHandle.WaitOne();
                         }
 
-                        _Listener.Stop();
+                        listener.Stop();
                     }
                     catch (Exception e)
                     {
@@ -99,33 +100,57 @@ namespace KKMAgent.Logic
             HttpListenerContext ctx;
             try
             {
-                ctx = _Listener.EndGetContext(ar);
+                ctx = ((HttpListener)ar.AsyncState).EndGetContext(ar);
             }
             catch (ArgumentException) // Aborted
             {
                 return;
             }
-
-            var request = ctx.Request;
-            string path = request.Url.AbsolutePath;
-
-            string requestBody = ReadRequestBody(request);
-
-            Response response;
-            lock (_ProcessRequestLock)
+            catch (HttpListenerException) // Stopped
             {
-                response = ProcessRequest(path, requestBody);
+                return;
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
             }
 
-            var responseString = JsonConvert.SerializeObject(response);
-            var buffer = Encoding.UTF8.GetBytes(responseString);
+            try
+            {
+                var request = ctx.Request;
+                string path = request.Url.AbsolutePath;
 
-            var resp = ctx.Response;
-            resp.ContentType = "application/json";
-            resp.ContentLength64 = buffer.Length;
-            resp.StatusCode = (int)HttpStatusCode.OK;
-            resp.OutputStream.Write(buffer, 0, buffer.Length);
-            resp.OutputStream.Close();
+                string requestBody = ReadRequestBody(request);
+
+                Response response;
+                // A browser names the page's origin; no web page may drive the register or the terminal.
+                if (request.Headers["Origin"] != null)
+                {
+                    response = Response.CreateError("Запросы из браузера не принимаются");
+                }
+                else
+                {
+                    lock (_ProcessRequestLock)
+                    {
+                        response = ProcessRequest(path, requestBody);
+                    }
+                }
+
+                var responseString = JsonConvert.SerializeObject(response);
+                var buffer = Encoding.UTF8.GetBytes(responseString);
+
+                var resp = ctx.Response;
+                resp.ContentType = "application/json";
+                resp.ContentLength64 = buffer.Length;
+                resp.StatusCode = (int)HttpStatusCode.OK;
+                resp.OutputStream.Write(buffer, 0, buffer.Length);
+                resp.OutputStream.Close();
+            }
+            catch (Exception e)
+            {
+                // A client that went away before its answer leaves the server running.
+                _Logger.Warn("Request not answered {0}", e.Message);
+            }
         }
 
         private string ReadRequestBody(HttpListenerRequest request)

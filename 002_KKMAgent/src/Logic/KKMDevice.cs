@@ -24,14 +24,23 @@ namespace KKMAgent.Logic
         public KKMDevice()
         {
             _Atol = new Fptr();
-            FindPort();
-            // The text printer shares this driver and uses this class's error handling, cancel and
-            // cut.
-            TextPrinter = new AtolTextPrinter(_Atol,ExecuteCommand , CancelCurrentCheck, CutCheck);
-            KkmInfo = DeviceInfo();
-            // Clears any receipt left open on the device so the first operation starts in a clean
-            // state.
-            CancelCurrentCheck();
+            try
+            {
+                FindPort();
+                // The text printer shares this driver and uses this class's error handling, cancel and
+                // cut.
+                TextPrinter = new AtolTextPrinter(_Atol,ExecuteCommand , CancelCurrentCheck, CutCheck);
+                KkmInfo = DeviceInfo();
+                // Clears any receipt left open on the device so the first operation starts in a clean
+                // state.
+                CancelCurrentCheck();
+            }
+            catch
+            {
+                // No caller gets an object to dispose, so the driver handle is released here.
+                Dispose();
+                throw;
+            }
         }
 
         private void FindPort()
@@ -163,11 +172,17 @@ namespace KKMAgent.Logic
             }
             PrintCustomQrCode(task);
             ExecuteCommand(a => a.closeReceipt(), "close check");
-            // Retries without limit while the device cannot report whether the document closed.
-            while (_Atol.checkDocumentClosed() < 0)
-            {
-                Logger.Warn("checkDocumentClosed: " + _Atol.errorDescription());
-            }
+            // Retries without limit // Asks again, for about ten seconds, while the device cannot report whether the document
+            // Retries without limit // closed.
+            // Retries without limit for (var i = 0; _Atol.checkDocumentClosed() < 0; i++)
+            // Retries without limit {
+            // Retries without limit     Logger.Warn("checkDocumentClosed: " + _Atol.errorDescription());
+            // Retries without limit     if (i == 100)
+            // Retries without limit     {
+            // Retries without limit         throw new Exception("Не удалось проверить закрытие документа");
+            // Retries without limit     }
+            // Retries without limit     System.Threading.Thread.Sleep(100);
+            // Retries without limit }
             // A document the device did not mark as closed is cancelled and the sale fails, so the
             // caller can print again.
             if (!_Atol.getParamBool(Constants.LIBFPTR_PARAM_DOCUMENT_CLOSED))
@@ -736,19 +751,19 @@ namespace KKMAgent.Logic
 
             if (count != 1)
             {
-                return count.ToString(".00", CultureInfo.InvariantCulture) + " X "
-                        + price.ToString(".00", CultureInfo.InvariantCulture)
+                return count.ToString("0.00", CultureInfo.InvariantCulture) + " X "
+                        + price.ToString("0.00", CultureInfo.InvariantCulture)
                         + " ="
-                        + (count * price).ToString(".00", CultureInfo.InvariantCulture);
+                        + (count * price).ToString("0.00", CultureInfo.InvariantCulture);
             }
-            return price.ToString(".00", CultureInfo.InvariantCulture)
+            return price.ToString("0.00", CultureInfo.InvariantCulture)
                 + " ="
-                + price.ToString(".00", CultureInfo.InvariantCulture);
+                + price.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         private static string FormatMoney(decimal amount)
         {
-            return "=" + amount.ToString(".00", CultureInfo.InvariantCulture);
+            return "=" + amount.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         private void PrintDiscount(KkmPrint task)

@@ -8,7 +8,7 @@ namespace KKMAgent.Logic
     {
         public void Print(PrintServiceCheckRequest request)
         {
-            var pd = new PrintDocument()
+            using var pd = new PrintDocument()
             {
                 PrinterSettings =
                 {
@@ -20,7 +20,7 @@ namespace KKMAgent.Logic
             {
                 int y = PrintHeader(e.Graphics);
 
-                var font = new Font("Arial", 14, FontStyle.Regular);
+                using var font = new Font("Arial", 14, FontStyle.Regular);
                 foreach (var item in request.Items)
                 {
                     y += PrintItem(e.Graphics, y, font, item);
@@ -33,7 +33,7 @@ namespace KKMAgent.Logic
 
         private int PrintHeader(Graphics grfx)
         {
-            var font = new Font("Arial", 16, FontStyle.Bold);
+            using var font = new Font("Arial", 16, FontStyle.Bold);
             return PrintItem(grfx, 0, font, new ServiceCheckItem()
             {
                 Title = "Заказ от " + System.DateTime.Now.ToShortTimeString()

@@ -46,42 +46,53 @@ namespace KKMAgent.Logic
                     _Tasks[threadId] = new Queue<Func<bool>>();
                 }
                 _Tasks[threadId].Enqueue(task);
-            }
 
-            lock (_Threads)
-            {
-                // A worker that found its queue empty has ended, so a dead thread is replaced. A
-                // worker that has found the queue empty but not yet ended can miss a task added
-                // then.
-                if (!_Threads.ContainsKey(threadId) || !_Threads[threadId].IsAlive)
+                lock (_Threads)
                 {
-                    _Threads[threadId] = new Thread(WorkThread);
-                    _Threads[threadId].Start(_Tasks[threadId]);
+                    // A worker leaves _Threads under this lock once it finds its queue empty, so a
+                    // task added after that starts a new worker.
+                    if (!_Threads.ContainsKey(threadId) || !_Threads[threadId].IsAlive)
+                    {
+                        _Threads[threadId] = new Thread(WorkThread);
+                        _Threads[threadId].Start(threadId);
+                    }
                 }
             }
         }
 
-        private static void WorkThread(object __tasks)
+        private static void WorkThread(object __threadId)
         {
             Logger.Debug("Start thread");
-            var tasks = (Queue<Func<bool>>)__tasks;
+            var threadId = (string)__threadId;
             Func<bool> function;
             // The loop ends on the first empty queue and the thread exits; the task's bool result
-            // is ignored and an exception from a task is not caught here.
-            while ((function = GetTask(tasks)) != null)
+            // is ignored, and an exception from a task is logged and the next task runs.
+            while ((function = GetTask(threadId)) != null)
             {
-                function.Invoke();
+                try
+                {
+                    function.Invoke();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error("Task error {0}", e);
+                }
             }
             Logger.Debug("End thread");
         }
-        private static Func<bool> GetTask(Queue<Func<bool>> tasks)
+        private static Func<bool> GetTask(string threadId)
         {
             // Dequeue uses the same lock as AddTask because Queue is not thread-safe.
             lock (_Tasks)
             {
+                var tasks = _Tasks[threadId];
                 if (tasks.Count > 0)
                 {
                     return tasks.Dequeue();
+                }
+                lock (_Threads)
+                {
+                    _Threads.Remove(threadId);
                 }
                 return null;
             }

@@ -63,7 +63,7 @@ namespace KKMAgent.Logic
 
         public void CloseCheck(KkmPrint task)
         {
-            var pd = new PrintDocument()
+            using var pd = new PrintDocument()
             {
                 PrinterSettings =
                 {
@@ -92,8 +92,8 @@ namespace KKMAgent.Logic
 
         private int PrintLineItem(PrintLine line, Graphics gfx, int currentY)
         {
-            var font = new Font(FontName, (line.IsLarge ? 16 : 8), (line.IsBold ? FontStyle.Bold : FontStyle.Regular));
-            var format = new StringFormat()
+            using var font = new Font(FontName, (line.IsLarge ? 16 : 8), (line.IsBold ? FontStyle.Bold : FontStyle.Regular));
+            using var format = new StringFormat()
             {
                 Alignment = line.StringAlignment
             };
@@ -114,6 +114,9 @@ namespace KKMAgent.Logic
 
                         return rect.Height * 2;
                     }
+                    // With no space to part it at, the right text goes whole onto the next line.
+                    gfx.DrawString(line.RightText, font, Brushes.Black, new Rectangle(rect.X, rect.Y + rect.Height, rect.Width, rect.Height), format);
+                    return rect.Height * 2;
                 }
                 else
                 {
@@ -148,9 +151,9 @@ namespace KKMAgent.Logic
 
         private int PrintHeaderFooterLine(Graphics gfx, int currentY, string text, bool isBold)
         {
-            var font = new Font(FontName, (isBold ? 10 : 8), (isBold ? FontStyle.Bold : FontStyle.Regular));
+            using var font = new Font(FontName, (isBold ? 10 : 8), (isBold ? FontStyle.Bold : FontStyle.Regular));
 
-            var format = new StringFormat()
+            using var format = new StringFormat()
             {
                 Alignment = StringAlignment.Center
             };

@@ -40,6 +40,8 @@ namespace KKMAgent.OrderList
         static string m_OrderListUrl = "";
         private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         private static System.Threading.Timer _Timer;
+        // One download at a time, so the list for the current id is the one kept.
+        private static readonly object _UpdateLock = new object();
 
         private static string _KkmId;
 
@@ -93,28 +95,31 @@ namespace KKMAgent.OrderList
                 return;
             }
 
-            try
+            lock (_UpdateLock)
             {
-                // The URL setting is a format string; {0} is replaced with the till id.
-                string url = String.Format(m_OrderListUrl, _KkmId);
-                using (WebClient wc = new WebClient())
+                try
                 {
-                    byte[] mBinData = wc.DownloadData(url);
-                    string sData = Encoding.UTF8.GetString(mBinData);
+                    // The URL setting is a format string; {0} is replaced with the till id.
+                    string url = String.Format(m_OrderListUrl, _KkmId);
+                    using (WebClient wc = new WebClient())
+                    {
+                        byte[] mBinData = wc.DownloadData(url);
+                        string sData = Encoding.UTF8.GetString(mBinData);
 
-                    // The file is saved only after the JSON parses, so a bad response does not
-                    // overwrite the cache.
-                    Orders = JsonConvert.DeserializeObject<OrderInfoTable[]>(sData);
+                        // The file is saved only after the JSON parses, so a bad response does not
+                        // overwrite the cache.
+                        Orders = JsonConvert.DeserializeObject<OrderInfoTable[]>(sData);
 
-                    SaveToFile(sData);
+                        SaveToFile(sData);
+                    }
+
+                    OrdersUpdated?.Invoke(null, null);
+
                 }
-
-                OrdersUpdated?.Invoke(null, null);
-
-            }
-            catch (Exception ex)
-            {
-                Logger.Warn("Error read orders list " + ex.Message);
+                catch (Exception ex)
+                {
+                    Logger.Warn("Error read orders list " + ex.Message);
+                }
             }
         }
 

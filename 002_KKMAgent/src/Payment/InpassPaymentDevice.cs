@@ -161,7 +161,8 @@ namespace KKMAgent.Payment
 
         private static string ParseReceiptData(ISAPacket resp)
         {
-            string sReceipt = resp.ReceiptData;
+            // An error packet carries no receipt, only its error text.
+            string sReceipt = resp.ReceiptData ?? resp.TextResponse;
             // Takes the text between "0xDF^^" and the first following "~"; if there is no such
             // marker, the whole receipt data is returned.
             var re = new System.Text.RegularExpressions.Regex("0xDF\\^\\^(.+?)~", System.Text.RegularExpressions.RegexOptions.Singleline);

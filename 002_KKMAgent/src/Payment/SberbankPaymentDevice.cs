@@ -75,9 +75,9 @@ namespace KKMAgent.Payment
             {
                 return null;
             }
-            // Only the first check is returned, with the "\0x01" sequence removed; null when there
-            // are no checks.
-            return cs.FirstOrDefault()?.Replace("\0x01", "");
+            // Only the first check is returned, with the 0x01 control character removed; null when
+            // there are no checks.
+            return cs.FirstOrDefault()?.Replace("\x01", "");
         }
 
         public ProcessPaymentResponse ProcessReturn(decimal amount)

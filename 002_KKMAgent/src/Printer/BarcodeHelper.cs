@@ -25,9 +25,9 @@ namespace KKMAgent.Printer
 
 		private Image GetBarcodeQr(string barcode)
 		{
-			var qrCodeGenerator = new QRCodeGenerator();
-			var qrCodeData = qrCodeGenerator.CreateQrCode(barcode, QRCodeGenerator.ECCLevel.Q);
-			var qrCode = new QRCode(qrCodeData);
+			using var qrCodeGenerator = new QRCodeGenerator();
+			using var qrCodeData = qrCodeGenerator.CreateQrCode(barcode, QRCodeGenerator.ECCLevel.Q);
+			using var qrCode = new QRCode(qrCodeData);
 			return qrCode.GetGraphic(20);
 		}
 

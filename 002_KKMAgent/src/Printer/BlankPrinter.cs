@@ -28,7 +28,7 @@ namespace KKMAgent.Printer
 
 		public void Print(TemplateValues values, BlankConfig template, string printerName, string fileName)
 		{
-			var pd = new PrintDocument();
+			using var pd = new PrintDocument();
 			if (values.SingleValues.ContainsKey("ORDER_ID"))
 				pd.DocumentName = values.SingleValues["ORDER_ID"] + ".xml";
 			pd.PrinterSettings.PrinterName = printerName;
@@ -129,7 +129,7 @@ namespace KKMAgent.Printer
 					if (string.IsNullOrEmpty(row.IfAttribute)
 							|| values.SingleValues.ContainsKey(row.IfAttribute))
 					{
-						grfx.FillRectangle(new SolidBrush(Color.Black),
+						grfx.FillRectangle(Brushes.Black,
 							new RectangleF(0, currentY, Width, row.HrHeight));
 					}
 				}
@@ -236,7 +236,7 @@ namespace KKMAgent.Printer
 
 		private int DrawTableRow(Graphics grfx, TableRow row, int x, int y, int border, TemplateValues values)
 		{
-			var brush = new SolidBrush(Color.Black);
+			using var brush = new SolidBrush(Color.Black);
 			var maxY = row.Size;
 			if (row.Looped)
 			{
@@ -313,9 +313,9 @@ namespace KKMAgent.Printer
 		private int DrawString(Graphics grfx, string text, int x, int y, int fontSize, bool isBold, int width, string allignment)
 		{
 			var fontStyle = isBold ? FontStyle.Bold : FontStyle.Regular;
-			var font = new Font("Arial", fontSize, fontStyle);
-			var brush = new SolidBrush(Color.Black);
-			var format = new StringFormat { LineAlignment = StringAlignment.Near, Alignment = StringAlignment.Near };
+			using var font = new Font("Arial", fontSize, fontStyle);
+			using var brush = new SolidBrush(Color.Black);
+			using var format = new StringFormat { LineAlignment = StringAlignment.Near, Alignment = StringAlignment.Near };
 			if (allignment == "right")
 			{
 				format.Alignment = StringAlignment.Far;

@@ -38,7 +38,7 @@ namespace KKMAgent.Printer
             }
             if (_Row.HrHeight > 0)
             {
-                grfx.FillRectangle(new SolidBrush(Color.Black), new RectangleF(0, currentY + GetHeight(grfx), PageWidth, _Row.HrHeight));
+                grfx.FillRectangle(Brushes.Black, new RectangleF(0, currentY + GetHeight(grfx), PageWidth, _Row.HrHeight));
             }
         }
         /// <summary>
@@ -48,7 +48,7 @@ namespace KKMAgent.Printer
         private int DrawString(Graphics grfx, string text, int x, int y, int fontSize, bool isBold, int width)
         {
             FontStyle fontStyle = isBold ? FontStyle.Bold : FontStyle.Regular;
-            Font font = new Font("Arial", fontSize, fontStyle);
+            using Font font = new Font("Arial", fontSize, fontStyle);
             if (width == 0)
             {
                 grfx.DrawString(text, font, Brushes.Black, new PointF(x, y));
@@ -84,7 +84,7 @@ namespace KKMAgent.Printer
             }
             else
             {
-                Font font = GetFont(text.FontSize, IsBold(text));
+                using Font font = GetFont(text.FontSize, IsBold(text));
                 return (int)grfx.MeasureString(str, font, text.Width).Height;
             }
         }
@@ -142,11 +142,12 @@ namespace KKMAgent.Printer
         /// </summary>
         private int DrawStringHighlighted(Graphics grfx, string str, int x, int y, int fontSize, int maxWidth, string highlight, bool draw = true)
         {
-            var font = GetFont(fontSize, false);
-            var fontStrong = GetFont(fontSize, true);
+            using var font = GetFont(fontSize, false);
+            using var fontStrong = GetFont(fontSize, true);
             Point curPoint = new Point(0, 0);
-            // Splitting on single spaces drops the space widths, so words are placed edge to edge;
-            // empty items from repeated spaces are skipped.
+            // Words are split on single spaces and placed a space's width apart; empty items from
+            // repeated spaces are skipped.
+            int spaceWidth = (int)grfx.MeasureString(" ", font).Width;
             string[] words = str.Split(' ');
             int h = 0;
             foreach (var word in words)
@@ -169,7 +170,7 @@ namespace KKMAgent.Printer
                     {
                         grfx.DrawString(word, curFont, Brushes.Black, x + point.X, y + point.Y);
                     }
-                    point.X += (int)wordSize.Width;
+                    point.X += (int)wordSize.Width + spaceWidth;
                     curPoint = point;
                 }
                 else
@@ -178,7 +179,7 @@ namespace KKMAgent.Printer
                     {
                         grfx.DrawString(word, curFont, Brushes.Black, x + curPoint.X, y + curPoint.Y);
                     }
-                    curPoint.X += (int)wordSize.Width;
+                    curPoint.X += (int)wordSize.Width + spaceWidth;
                 }
                 // Height is the current line's top plus the last word's height, e.g. second line
                 // at Y 18 with word height 18 gives 36.
