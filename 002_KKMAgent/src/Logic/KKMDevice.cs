@@ -172,17 +172,17 @@ namespace KKMAgent.Logic
             }
             PrintCustomQrCode(task);
             ExecuteCommand(a => a.closeReceipt(), "close check");
-            // Retries without limit // Asks again, for about ten seconds, while the device cannot report whether the document
-            // Retries without limit // closed.
-            // Retries without limit for (var i = 0; _Atol.checkDocumentClosed() < 0; i++)
-            // Retries without limit {
-            // Retries without limit     Logger.Warn("checkDocumentClosed: " + _Atol.errorDescription());
-            // Retries without limit     if (i == 100)
-            // Retries without limit     {
-            // Retries without limit         throw new Exception("Не удалось проверить закрытие документа");
-            // Retries without limit     }
-            // Retries without limit     System.Threading.Thread.Sleep(100);
-            // Retries without limit }
+            // Asks again, for about ten seconds, while the device cannot report whether the document
+            // closed.
+            for (var i = 0; _Atol.checkDocumentClosed() < 0; i++)
+            {
+                Logger.Warn("checkDocumentClosed: " + _Atol.errorDescription());
+                if (i == 100)
+                {
+                    throw new Exception("Не удалось проверить закрытие документа");
+                }
+                System.Threading.Thread.Sleep(100);
+            }
             // A document the device did not mark as closed is cancelled and the sale fails, so the
             // caller can print again.
             if (!_Atol.getParamBool(Constants.LIBFPTR_PARAM_DOCUMENT_CLOSED))
