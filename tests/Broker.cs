@@ -63,6 +63,14 @@ namespace KKMAgent.Tests
             return output;
         }
 
+        /// <summary>
+        /// Waits until the queue holds no message, ready or unacknowledged.
+        /// </summary>
+        public static bool WaitForEmpty(string queue)
+        {
+            return WaitFor(() => Array.Exists(Ctl("-q list_queues name messages").Split('\n'), line => line == queue + "\t0"));
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 20)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))

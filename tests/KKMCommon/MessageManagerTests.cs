@@ -38,6 +38,8 @@ namespace KKMAgent.Tests.KKMCommon
                 manager.SubscribeQueue<KkmPrint>(queue, m => Interlocked.Increment(ref calls) > 1);
                 Broker.Publish(Exchange, "k", "{\"OrderNo\":\"1\"}");
                 Assert.True(Broker.WaitFor(() => calls >= 2));
+                // The second answer is acknowledged before the manager closes its channel.
+                Assert.True(Broker.WaitForEmpty(queue));
             }
         }
 
@@ -118,6 +120,7 @@ namespace KKMAgent.Tests.KKMCommon
                 Thread.Sleep(8000);
                 Broker.Publish(Exchange, "r", "{\"OrderNo\":\"after\"}");
                 Assert.True(Broker.WaitFor(() => received.Contains("after")));
+                Assert.True(Broker.WaitForEmpty("test_reconnect"));
             }
             Broker.Use(ch => ch.QueueDelete("test_reconnect", false, false));
         }
