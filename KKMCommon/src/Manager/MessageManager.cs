@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Text;
 using RabbitMQ.Client;
+using RabbitMQ.Client.Framing;
 using System.IO;
 using Newtonsoft.Json;
 using Timer = System.Timers.Timer;
@@ -77,9 +78,9 @@ namespace KKMCommon.Manager
                 if (_isDisposed)
                     return;
 
-                // A normal close (reply code 200) reconnects, and so does any close when nobody
-                // handles Disconnected. Otherwise only the event is raised.
-                if (reason.ReplyCode != 200 && Disconnected != null)
+                // A normal close reconnects, and so does any close when nobody handles
+                // Disconnected. Otherwise only the event is raised.
+                if (reason.ReplyCode != Constants.ReplySuccess && Disconnected != null)
                     Disconnected(this, null);
                 else
                     StartReconnect();
