@@ -10,7 +10,7 @@ for i in $(seq 60); do
     rabbitmqctl -q await_startup >/dev/null 2>&1 && break
     sleep 2
 done
-rabbitmqctl -q import_definitions "$PWD/002_KKMAgent/rabbitmq-definitions.json"
+rabbitmqctl -q import_definitions "$PWD/KKMAgent/rabbitmq-definitions.json"
 # lpstat -r answers 0 whether or not the scheduler runs, so its words are read.
 if ! lpstat -r 2>/dev/null | grep -q "is running"; then
     mkdir -p /run/cups

@@ -5,7 +5,7 @@ set -eu
 cd "$(dirname "$0")"
 bash services.sh
 dotnet build KKMAgent.slnx -nologo -v q
-cd 002_KKMAgent/bin/Debug/net48
+cd KKMAgent/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then
     exec mono KKMAgent.exe
 fi

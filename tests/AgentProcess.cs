@@ -19,7 +19,7 @@ namespace KKMAgent.Tests
     /// </summary>
     public sealed class AgentProcess : IDisposable
     {
-        public static readonly string BuildDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AgentProcess).Assembly.Location), "../../../../002_KKMAgent/bin/Debug/net48"));
+        public static readonly string BuildDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AgentProcess).Assembly.Location), "../../../../KKMAgent/bin/Debug/net48"));
         public static readonly string PdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
 
         public readonly string Id = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
