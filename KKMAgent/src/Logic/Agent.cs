@@ -6,11 +6,9 @@ using NLog;
 using System;
 using System.Linq;
 using KKMAgent.Logic;
-using KKMAgent.Logic;
 using System.Configuration;
 using System.Windows.Forms;
 using KKMAgent.KKM;
-using KKMAgent;
 using Newtonsoft.Json.Linq;
 
 namespace KKMAgent.Logic {

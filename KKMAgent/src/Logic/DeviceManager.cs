@@ -1,6 +1,5 @@
 using KKMCommon.Messages;
 using KKMAgent.KKM;
-using KKMAgent.Logic;
 using KKMAgent.Printer;
 using NLog;
 using System;
@@ -14,7 +13,7 @@ namespace KKMAgent.Logic
         private static readonly Logger _Logger = LogManager.GetCurrentClassLogger();
 
         public event EventHandler KkmStateChanged;
-        public event EventHandler<KKMAgent.Logic.PrintArgs> CheckPrintComplete;
+        public event EventHandler<PrintArgs> CheckPrintComplete;
         public event EventHandler RestartApp;
 
         public readonly ServiceCheckPrinter ServiceCheckPrinter = new ServiceCheckPrinter();

@@ -1,6 +1,5 @@
 using KKMCommon.Messages;
 using KKMAgent.KKM;
-using KKMAgent.Logic;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
