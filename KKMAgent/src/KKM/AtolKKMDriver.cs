@@ -32,17 +32,17 @@ namespace KKMAgent.KKM
             // Settings only take effect after applySingleSettings. The model is auto-detected, so
             // one code path serves any ATOL model.
             _Atol.setSingleSetting(Constants.LIBFPTR_SETTING_MODEL, Constants.LIBFPTR_MODEL_ATOL_AUTO.ToString());
-            // 0 means USB and 1 means TCP/IP. Any other value leaves the port setting untouched.
+            // Any other connection type leaves the port setting untouched.
             switch(Properties.Settings.Default.KkmConnectionType)
             {
-                case 0:
+                case KKMDevice.CONNECTION_USB:
                     Logger.Debug("Connett via USB");
                     _Atol.setSingleSetting(
                         Constants.LIBFPTR_SETTING_PORT,
                         Constants.LIBFPTR_PORT_USB.ToString()
                     );
                     break;
-                case 1:
+                case KKMDevice.CONNECTION_ETHERNET:
                     _Atol.setSingleSetting(
                         Constants.LIBFPTR_SETTING_PORT, 
                         Constants.LIBFPTR_PORT_TCPIP.ToString()
@@ -117,7 +117,7 @@ namespace KKMAgent.KKM
             }
 
             // Every type other than Income becomes a sell return.
-            var atolCheckType = (int)checkType == (int)CheckType.Income ? (int)Constants.LIBFPTR_RT_SELL : (int)Constants.LIBFPTR_RT_SELL_RETURN;
+            var atolCheckType = checkType == CheckType.Income ? Constants.LIBFPTR_RT_SELL : Constants.LIBFPTR_RT_SELL_RETURN;
             _Atol.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, atolCheckType);
             ExecuteCommand((fp) => { return fp.openReceipt(); }, "open check");
         }
@@ -263,10 +263,10 @@ namespace KKMAgent.KKM
             if(result < 0)
             {
                 var errorCode = _Atol.errorCode();
-                var connectionError = errorCode == (int)Constants.LIBFPTR_ERROR_CONNECTION_DISABLED ||
-                    errorCode == (int)Constants.LIBFPTR_ERROR_NO_CONNECTION || 
-                    errorCode == (int)Constants.LIBFPTR_ERROR_PORT_NOT_AVAILABLE ||
-                    errorCode == (int)Constants.LIBFPTR_ERROR_PORT_BUSY;
+                var connectionError = errorCode == Constants.LIBFPTR_ERROR_CONNECTION_DISABLED ||
+                    errorCode == Constants.LIBFPTR_ERROR_NO_CONNECTION || 
+                    errorCode == Constants.LIBFPTR_ERROR_PORT_NOT_AVAILABLE ||
+                    errorCode == Constants.LIBFPTR_ERROR_PORT_BUSY;
 
                 if (connectionError && !noRepeat)
                 {
@@ -279,10 +279,10 @@ namespace KKMAgent.KKM
                     // The second failure's code replaces the first, so the mapping below reflects
                     // the retried attempt.
                     errorCode = _Atol.errorCode();
-                    connectionError = errorCode == (int)Constants.LIBFPTR_ERROR_CONNECTION_DISABLED ||
-                        errorCode == (int)Constants.LIBFPTR_ERROR_NO_CONNECTION ||
-                        errorCode == (int)Constants.LIBFPTR_ERROR_PORT_NOT_AVAILABLE ||
-                        errorCode == (int)Constants.LIBFPTR_ERROR_PORT_BUSY;
+                    connectionError = errorCode == Constants.LIBFPTR_ERROR_CONNECTION_DISABLED ||
+                        errorCode == Constants.LIBFPTR_ERROR_NO_CONNECTION ||
+                        errorCode == Constants.LIBFPTR_ERROR_PORT_NOT_AVAILABLE ||
+                        errorCode == Constants.LIBFPTR_ERROR_PORT_BUSY;
                 }
                 if(connectionError)
                 {
@@ -405,7 +405,7 @@ namespace KKMAgent.KKM
 
         public int GetCharLineLength()
         {
-            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, 47); //LIBFPTR_DT_FONT_INFO
+            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, Constants.LIBFPTR_DT_FONT_INFO);
             _Atol.setParam(Constants.LIBFPTR_PARAM_FONT, FONT_NORMAL);
             _Atol.queryData();
             var len = (int)_Atol.getParamInt(Constants.LIBFPTR_PARAM_RECEIPT_LINE_LENGTH);
@@ -454,7 +454,7 @@ namespace KKMAgent.KKM
             // utilFormTlv packs the three values set above into bytes. Those bytes are then
             // attached to the correction receipt under parameter 1174.
             ExecuteCommand((fp) => { return fp.utilFormTlv(); }, "utilFormTlv");
-            byte[] byteArr = (byte[])_Atol.getParamByteArray(Constants.LIBFPTR_PARAM_TAG_VALUE);
+            byte[] byteArr = _Atol.getParamByteArray(Constants.LIBFPTR_PARAM_TAG_VALUE);
             // The sign of amount selects the correction type, and the sum is sent as an absolute
             // value. A zero amount falls to the else branch.
             if(amount > 0)
@@ -671,6 +671,6 @@ namespace KKMAgent.KKM
         /// <summary>
         /// Group separator, ASCII 29, which divides the parts of a marking code.
         /// </summary>
-        private static readonly char Escape = Convert.ToChar("\u001D");
+        private static readonly char Escape = '\u001D';
     }
 }
