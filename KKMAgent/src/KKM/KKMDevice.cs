@@ -128,8 +128,7 @@ namespace KKMAgent.KKM
 
             // Fiscal data is collected after the check is closed, so it describes the document
             // just printed.
-            var result = FiscalOrderPrinted(task);
-            return result;
+            return FiscalOrderPrinted(task);
         }
         
         private CheckFiscalData FiscalOrderPrinted(KkmPrint task)
@@ -157,8 +156,7 @@ namespace KKMAgent.KKM
             RegisterCheckItems(task, "Return", out totalAmount);
             CloseCheck(task, totalAmount);
 
-            var result = FiscalOrderPrinted(task);
-            return result;
+            return FiscalOrderPrinted(task);
         }
 
         public event EventHandler<PrintArgs> CheckPrintComplete;
@@ -283,7 +281,7 @@ namespace KKMAgent.KKM
             discountAmount = Math.Floor(discountAmount);
             // Discount fraction rounded up to 5 decimals. Example: discount 100 on total 300 gives
             // ceil(33333.33)/100000 = 0.33334.
-            decimal discountCoef = task.TotalAmount > 0 ? Math.Ceiling(new decimal(100000) * discountAmount / task.TotalAmount) / new decimal(100000) : 0;
+            decimal discountCoef = task.TotalAmount > 0 ? Math.Ceiling(100000m * discountAmount / task.TotalAmount) / 100000m : 0;
             decimal actualTotalAmount = Math.Floor(task.TotalAmount) - discountAmount;
 
             totalAmount = 0;
@@ -301,7 +299,7 @@ namespace KKMAgent.KKM
                     bool isLastItem = i == task.Items.Length - 1 || task.Items.Skip(i + 1).All(x => x.Price == 0);
                     // The whole remaining discount goes on this line when it is last or when the
                     // remainder is smaller than the coefficient discount would take from it.
-                    bool isApplyEntireDiscount = isLastItem ? true : discountAmount < task.Items[i].Price * task.Items[i].Count - Helpers.RoundMoney(task.Items[i].Price * (1 - discountCoef) * task.Items[i].Count);
+                    bool isApplyEntireDiscount = isLastItem || discountAmount < task.Items[i].Price * task.Items[i].Count - Helpers.RoundMoney(task.Items[i].Price * (1 - discountCoef) * task.Items[i].Count);
                     decimal discount = isApplyEntireDiscount ? discountAmount / count : task.Items[i].Price * discountCoef;
                     decimal roundDiscount = Math.Floor(discount * 100) / 100;
                     // If the remainder does not split evenly into kopecks per unit, the line is

@@ -143,9 +143,7 @@ namespace KKMAgent.KKM
 
         public void PrintTextFixPosition(string a_left, string a_center, string a_right, bool a_bold = false)
         {
-            int LineLength = GetCharLineLength();
-
-            int c = (int)(GetCharLineLength() / 3);
+            int c = GetCharLineLength() / 3;
 
             string str1 = a_left;
             string str2 = a_center;

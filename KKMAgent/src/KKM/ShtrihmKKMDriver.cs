@@ -127,8 +127,6 @@ namespace KKMAgent.KKM
             _driver.Summ6 = 0;
             _driver.Summ7 = 0;
             _driver.Summ8 = 0;
-            // Summ8 is assigned twice, and both times it is zero.
-            _driver.Summ8 = 0;
             _driver.Summ9 = 0;
             _driver.Summ10 = 0;
             _driver.Summ11 = 0;

@@ -316,8 +316,7 @@ namespace KKMAgent.Logic {
                 catch (Exception ex)
                 {
                     _Logger.Error("Agent error Exception {0} {1}", ex, ex.InnerException);
-                    var msg = ex.Message;
-                    UIHelper.Instance.Notify(msg);
+                    UIHelper.Instance.Notify(ex.Message);
                     System.Threading.Thread.Sleep(10000);
                     return false;
                 }

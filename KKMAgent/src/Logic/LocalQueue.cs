@@ -129,10 +129,7 @@ namespace KKMAgent.Logic {
                 _Logger.Warn("File duplication protection procedure: invalid name " + a_name);
                 return false;
             }
-            if (File.Exists(fileName))
-                return true;
-            else
-                return false;
+            return File.Exists(fileName);
         }
 
         /// <summary>

@@ -31,9 +31,7 @@ namespace KKMAgent.Payment
             Logger.Debug(string.Format("Payment {0} {1} {2} {3}", req.Amount, resp.ResponseCodeHost, resp.ReferenceNumber, resp.Hash));
             Logger.Debug(resp.Slip);
 
-            bool isSuccess;
-            int responseCodeHost;
-            isSuccess = int.TryParse(resp.ResponseCodeHost, out responseCodeHost) && responseCodeHost == 0;
+            var isSuccess = int.TryParse(resp.ResponseCodeHost, out var responseCodeHost) && responseCodeHost == 0;
             var errMsg = resp.TextResponse;
             // A host code of 0 with no reference number and a slip containing "ОТКАЗ" is treated
             // as a refusal.

@@ -29,7 +29,6 @@ namespace KKMAgent.Printer
 				{
 					using (var cmd = connection.CreateCommand())
 					{
-						cmd.CommandType = CommandType.Text;
 						cmd.CommandType = CommandType.StoredProcedure;
 						cmd.CommandText = "GetOrderInfoByPhone";
 						cmd.Parameters.AddWithValue("@Code", orderCode);
